@@ -68,12 +68,8 @@ namespace Torritix.Client.Framework.Common.Annotations
     {
         public PluginAttribute(string id, string name)
         {
-            Id = id;
-            Name = name;
         }
 
-        public string Id { get; }
-        public string Name { get; }
         public string Version { get; set; }
     }
 
