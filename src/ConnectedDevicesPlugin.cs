@@ -246,7 +246,7 @@ namespace Torritix.Genoa.Agent.Plugin.ConnectedDevices
 
             // Notify anyone that is subscribed
             PluginStarted?.Invoke(this, EventArgs.Empty);
-            lastServerUpdateTime = System.DateTime.Now;
+            lastServerUpdateTime = DateTime.Now;
         }
 
 
@@ -291,7 +291,7 @@ namespace Torritix.Genoa.Agent.Plugin.ConnectedDevices
             }
 
             deviceMonitor.MonitoringProcess();
-            if ((System.DateTime.Now.Subtract(lastServerUpdateTime).TotalSeconds > secondsToUpdateServer) | forceSend)
+            if ((DateTime.Now.Subtract(lastServerUpdateTime).TotalSeconds > secondsToUpdateServer) | forceSend)
             {
                 SendDataToServer();
             }
