@@ -291,7 +291,7 @@ namespace Torritix.Genoa.Agent.Plugin.ConnectedDevices
             }
 
             deviceMonitor.MonitoringProcess();
-            if ((DateTime.Now.Subtract(lastServerUpdateTime).TotalSeconds > secondsToUpdateServer) | forceSend)
+            if ((DateTime.Now.Subtract(lastServerUpdateTime).TotalSeconds > secondsToUpdateServer) || forceSend)
             {
                 SendDataToServer();
             }
